@@ -39,7 +39,7 @@ namespace PrinterBridge
         private bool isWebViewInitialized = false;
 
         // MySQL Config
-        private static string MYSQL_CONN = "server=203.0.113.10;user=root;password=<db-password>;database=calnoro_kot;";
+        private static string MYSQL_CONN = Environment.GetEnvironmentVariable("PRIVELIN_MYSQL") ?? "server=203.0.113.10;user=root;password=<db-password>;database=calnoro_kot;";
 
         // Printer dimensions
         private static string printerType = "2inch";
@@ -169,6 +169,7 @@ namespace PrinterBridge
             this.Text = "PriveLin Billing";
             this.WindowState = FormWindowState.Maximized;
             this.Resize += new EventHandler(this.MainForm_Resize);
+            this.Load += new EventHandler(this.MainForm_Load);
             this.ResumeLayout(false);
         }
 
@@ -663,8 +664,6 @@ namespace PrinterBridge
                 try
                 {
                     httpListener = new HttpListener();
-                    httpListener.Prefixes.Add("http://localhost:5090/");
-                    httpListener.Prefixes.Add("http://127.0.0.1:5090/");
                     httpListener.Prefixes.Add("http://+:5090/");
                     httpListener.Start();
                     isHttpServerRunning = true;
@@ -1446,7 +1445,7 @@ namespace PrinterBridge
             {
                 using (var ping = new Ping())
                 {
-                    var result = ping.Send("8.8.8.8", 2000);
+                    var result = ping.Send(Environment.GetEnvironmentVariable("PRIVELIN_PING_HOST") ?? "8.8.8.8", 2000);
                     return result.Status == IPStatus.Success;
                 }
             }
