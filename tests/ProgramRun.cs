@@ -162,12 +162,11 @@ namespace PrinterBridge.Tests
 
         public static string Printed() => File.Exists(PrinterFile) ? Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(PrinterFile)) : "";
 
-        public static object Sql(string sql, params (string Name, object Value)[] parameters)
+        public static object Sql(string sql)
         {
             using var conn = new MySqlConnection(Environment.GetEnvironmentVariable("PRIVELIN_MYSQL"));
             conn.Open();
             using var cmd = new MySqlCommand(sql, conn);
-            foreach (var (name, value) in parameters) cmd.Parameters.AddWithValue(name, value);
             return cmd.ExecuteScalar();
         }
 
