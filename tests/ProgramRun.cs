@@ -143,9 +143,10 @@ namespace PrinterBridge.Tests
             return ((int)response.StatusCode, response.Content.ReadAsStringAsync().Result, response);
         }
 
-        // Waits until the HTTP server answers /health and returns its body
+        // Waits until the window has loaded and the HTTP server answers /health, and returns its body
         public string Health()
         {
+            OnUi(() => Window.Created);
             for (int i = 0; i < 300; i++)
             {
                 try
