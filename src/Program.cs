@@ -109,7 +109,8 @@ namespace PrinterBridge
 
         private static PrinterDimensions currentDimensions = printerDimensions["2inch"];
 
-        // Print data variables
+        // Print data variables (one bill at a time: printLock)
+        private static readonly object printLock = new object();
         private static string restaurantName = "";
         private static string restaurantLogoBase64 = "";
         private static string restaurantAddress = "";
@@ -665,7 +666,17 @@ namespace PrinterBridge
                 {
                     httpListener = new HttpListener();
                     httpListener.Prefixes.Add("http://+:5090/");
-                    httpListener.Start();
+                    try
+                    {
+                        httpListener.Start();
+                    }
+                    catch (Exception startEx)
+                    {
+                        Console.WriteLine($"⚠️ Port 5090 not open to the network ({startEx.Message}), serving localhost only");
+                        httpListener = new HttpListener();
+                        httpListener.Prefixes.Add("http://localhost:5090/");
+                        httpListener.Start();
+                    }
                     isHttpServerRunning = true;
                     Console.WriteLine("✅ HTTP Server started on port 5090");
 
@@ -701,9 +712,16 @@ namespace PrinterBridge
             
             try
             {
-                context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                context.Response.Headers.Add("Access-Control-Allow-Origin", "https://billing.privelin.example");
                 context.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                 context.Response.Headers.Add("Access-Control-Allow-Headers", "*");
+                
+                string origin = context.Request.Headers["Origin"];
+                if (origin != null && origin != "https://billing.privelin.example")
+                {
+                    SendResponse(context, 403, "Forbidden");
+                    return;
+                }
                 
                 if (context.Request.HttpMethod == "OPTIONS")
                 {
@@ -718,7 +736,10 @@ namespace PrinterBridge
                     case "/print-bill":
                         if (context.Request.HttpMethod == "POST")
                         {
-                            HandlePrintRequest(context);
+                            lock (printLock)
+                            {
+                                HandlePrintRequest(context);
+                            }
                         }
                         else
                         {
@@ -738,7 +759,14 @@ namespace PrinterBridge
             catch (Exception ex)
             {
                 Console.WriteLine($"❌ Request error: {ex.Message}");
-                SendResponse(context, 500, $"Server Error: {ex.Message}");
+                try
+                {
+                    SendResponse(context, 500, $"Server Error: {ex.Message}");
+                }
+                catch (Exception sendEx)
+                {
+                    Console.WriteLine($"❌ Response error: {sendEx.Message}");
+                }
             }
         }
 
@@ -1135,7 +1163,7 @@ namespace PrinterBridge
             string[] taxArray = taxes.Split(',');
             string[] units = unit.Split(',');
             
-            bool hasTax = taxArray.Any(t => !string.IsNullOrEmpty(t) && decimal.Parse(t) > 0);
+            bool hasTax = taxArray.Any(t => decimal.TryParse(t, out decimal taxRate) && taxRate > 0);
             
             // Table Header
             commands.Add(0x1B);
@@ -1295,7 +1323,7 @@ namespace PrinterBridge
             {
                 try
                 {
-                    string upiString = $"upi://pay?pa={upiId}&pn={(!string.IsNullOrEmpty(upiName) ? upiName : restaurantName)}&am={finalTotal:F2}&cu=INR";
+                    string upiString = $"upi://pay?pa={upiId}&pn={Uri.EscapeDataString(!string.IsNullOrEmpty(upiName) ? upiName : restaurantName)}&am={finalTotal:F2}&cu=INR";
                     
                     byte[] qrBytes = GenerateQrCodeBytes(upiString, currentDimensions.QrSize);
                     if (qrBytes != null && qrBytes.Length > 0)

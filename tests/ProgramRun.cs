@@ -135,10 +135,11 @@ namespace PrinterBridge.Tests
             return done;
         }
 
-        public (int Status, string Body, HttpResponseMessage Response) Send(HttpMethod method, string path, string json = null)
+        public (int Status, string Body, HttpResponseMessage Response) Send(HttpMethod method, string path, string json = null, string origin = null)
         {
             var request = new HttpRequestMessage(method, "http://localhost:5090" + path);
             if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            if (origin != null) request.Headers.Add("Origin", origin);
             var response = Http.SendAsync(request).Result;
             return ((int)response.StatusCode, response.Content.ReadAsStringAsync().Result, response);
         }
