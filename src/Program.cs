@@ -961,13 +961,12 @@ namespace PrinterBridge
                 using (QRCode qrCode = new QRCode(qrCodeData))
                 using (Bitmap qrImage = qrCode.GetGraphic(20))
                 {
-                    int size = qrSize;
-                    using (Bitmap originalImage = new Bitmap(qrImage, new Size(size, size)))
-                    using (Bitmap bitmapImage = new Bitmap(size, size))
+                    using (Bitmap originalImage = new Bitmap(qrImage, new Size(qrSize, qrSize)))
+                    using (Bitmap bitmapImage = new Bitmap(qrSize, qrSize))
                     {
-                        for (int y = 0; y < size; y++)
+                        for (int y = 0; y < qrSize; y++)
                         {
-                            for (int x = 0; x < size; x++)
+                            for (int x = 0; x < qrSize; x++)
                             {
                                 Color pixel = originalImage.GetPixel(x, y);
                                 bool isBlack = (pixel.R < 128 && pixel.G < 128 && pixel.B < 128);
@@ -975,7 +974,7 @@ namespace PrinterBridge
                             }
                         }
                         
-                        return ConvertBitmapToEscPos(bitmapImage, size);
+                        return ConvertBitmapToEscPos(bitmapImage, qrSize);
                     }
                 }
             }
@@ -1032,8 +1031,7 @@ namespace PrinterBridge
                 commands.Add(0x1B);
                 commands.Add(0x61);
                 commands.Add(0x01);
-                string customerCopyHeader = "CUSTOMER COPY";
-                commands.AddRange(Encoding.GetEncoding(28591).GetBytes(customerCopyHeader));
+                commands.AddRange(Encoding.GetEncoding(28591).GetBytes("CUSTOMER COPY"));
                 commands.Add(0x0A);
                 commands.Add(0x0A);
                 commands.AddRange(Encoding.GetEncoding(28591).GetBytes(new string('=', currentDimensions.MaxChars)));
