@@ -200,8 +200,8 @@ namespace PrinterBridge
             ToolStripMenuItem showWindowItem = new ToolStripMenuItem("Show Window");
             showWindowItem.Click += (s, e) => ShowWindow();
             
-            ToolStripMenuItem testPrinterItem = new ToolStripMenuItem("Check Printer Status");
-            testPrinterItem.Click += (s, e) => CheckPrinterStatus();
+            ToolStripMenuItem printerStatusItem = new ToolStripMenuItem("Check Printer Status");
+            printerStatusItem.Click += (s, e) => CheckPrinterStatus();
             
             ToolStripMenuItem restartServerItem = new ToolStripMenuItem("Restart Server");
             restartServerItem.Click += (s, e) => RestartHttpServer();
@@ -214,7 +214,7 @@ namespace PrinterBridge
 
             trayMenu.Items.Add(showWindowItem);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add(testPrinterItem);
+            trayMenu.Items.Add(printerStatusItem);
             trayMenu.Items.Add(restartServerItem);
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add(logoutItem);
