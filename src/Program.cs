@@ -1316,7 +1316,7 @@ namespace PrinterBridge
             
             commands.Add(0x0A);
             
-            // UPI QR Code - Print actual QR code if enabled
+            // UPI QR Code, if enabled
             if (printQr.ToLower() == "true" && !string.IsNullOrEmpty(upiId))
             {
                 try
